@@ -1,0 +1,10 @@
+namespace ActionSpeed.Core;
+
+/// <summary>
+/// A decided action duration, the clock rate it runs at, and why.
+/// </summary>
+public readonly record struct ActionDecision(float During, float Clock, Reason Reason)
+{
+    /// <summary>How long the action lasts at its clock rate.</summary>
+    public float Lasts => During / Clock;
+}
