@@ -20,7 +20,7 @@ using ActionSpeed.Core;
 namespace ActionSpeed;
 
 [BepInPlugin(Guid, "Action Speed", Version)]
-[BepInDependency("com.dev.lorrinex.exiledtoolkit", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(OptionalLive.ToolkitGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BasePlugin
 {
     /// <summary>

@@ -383,12 +383,12 @@ internal sealed class ActionWriter
         ActionRow row = new(
             id,
             _names.Name(action.Name ?? ""),
-            Setting: action.ActionType,
+            Type: action.ActionType,
             GameDuring: _gameDuring[id],
             IsReading: ActionSpeeds.IsReading(action.ShowConfigID, action.FmodPath),
             Effect: effect,
-            Category: item?.Category ?? 0,
-            SubCategory: item?.SubCategory ?? 0);
+            ItemCategory: item?.Category ?? 0,
+            ItemSubCategory: item?.SubCategory ?? 0);
         return new ReadAction(action, row, effectId);
     }
 

@@ -11,6 +11,19 @@
 namespace ActionSpeed.Core;
 
 /// <summary>
+/// An activity group with a speed setting of its own, in the order the settings list them.
+/// </summary>
+public enum Group
+{
+    Meals, Snacks, Drinks, Medicine, Sickness, Moods, Toilet, Washing, Sleep, Nap,
+    Reading, Games, Music, Dancing, QuietTime, Relaxing, Workouts,
+    Cleaning, Organizing, BoilingWater, Power, Unpacking, Salvaging,
+    Planting, Watering, Harvesting, Tending,
+    Repairs, Reinforcing, Furnishing, Demolishing, Projects,
+    Searching, BreakingIn, Inspecting, Drones, Traps, Throwing, Other
+}
+
+/// <summary>
 /// A settings section: its name and the groups it lists, in display order.
 /// </summary>
 public sealed record Section(string Name, IReadOnlyList<Group> Groups);
@@ -167,7 +180,7 @@ public static class ActionGroups
     /// <see cref="Sections"/>; <see cref="Group.Other"/> goes under
     /// <see cref="ActionsSection"/>.
     /// </summary>
-    private static readonly Dictionary<Group, string> SectionByGroup = Sections.SelectMany(section => section.Groups.Select(group => (Group: group, Section: section.Name))).Append((Group.Other, ActionsSection)).ToDictionary(pair => pair.Group, pair => pair.Section);
+    private static readonly Dictionary<Group, string> SectionByGroup = Sections.SelectMany(section => section.Groups.Select(group => (Group: group, Section: section.Name))).Append((Group: Group.Other, Section: ActionsSection)).ToDictionary(pair => pair.Group, pair => pair.Section);
 
     /// <summary>The group an action falls in, decided in this order:
     ///

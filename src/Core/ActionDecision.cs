@@ -8,3 +8,14 @@ public readonly record struct ActionDecision(float During, float Clock, Reason R
     /// <summary>How long the action lasts at its clock rate.</summary>
     public float Lasts => During / Clock;
 }
+
+/// <summary>
+/// Why an action got its duration and clock; the listing prints it.
+/// </summary>
+public enum Reason
+{
+    TimedElsewhere,
+    Overridden,
+    GameSpeed,
+    Changed
+}

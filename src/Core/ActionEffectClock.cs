@@ -13,6 +13,36 @@ using System.Collections.Generic;
 namespace ActionSpeed.Core;
 
 /// <summary>
+/// Who an effect or a bar belongs to, as the clock asks it.
+/// </summary>
+public interface IEffectOwner
+{
+    bool IsOwnersTargetSearched();
+
+    Character Owner();
+}
+
+/// <summary>
+/// An effect the game is stepping, read as the clock needs it.
+/// </summary>
+public interface IRunningEffect : IEffectOwner
+{
+    bool IsActionEffect { get; }
+
+    float FullLife { get; }
+
+    float LifeLeft { get; }
+
+    long EffectId { get; }
+
+    long WorldId { get; }
+
+    int? OwnersActionId();
+
+    int TimeScale();
+}
+
+/// <summary>
 /// Two-generation cache: an entry that is neither recalled nor remembered between two Age calls is
 /// dropped.
 /// </summary>

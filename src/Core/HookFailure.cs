@@ -69,6 +69,16 @@ public sealed class KindSpeed
     }
 }
 
+/// <summary>
+/// What became of a configured speed: used as written, clamped into range, or rejected.
+/// </summary>
+public enum SpeedVerdict
+{
+    AsWritten,
+    Clamped,
+    Rejected
+}
+
 public readonly record struct CraftSnapshot(int State, float MakingTime);
 
 public static class KindSpeeds

@@ -1,6 +1,7 @@
 /*
  * Holds walking multipliers for each kind of character, sorts a character into a kind, and returns
- * that kind's multiplier. Characters from outside the base stay at 1.
+ * that kind's multiplier. Characters from outside the base stay at 1. Also scales travel seconds by
+ * a speed multiplier.
  */
 namespace ActionSpeed.Core;
 
@@ -11,6 +12,15 @@ public readonly record struct CharacterSpeeds(float Player, float Robot, float S
     /// The comparison is exact, so any value that is not exactly 1 counts as changed.
     /// </summary>
     public bool IsGamePace => Player == 1f && Robot == 1f && Survivor == 1f;
+}
+
+/// <summary>The kinds of character that have speeds of their own.</summary>
+public enum Character
+{
+    Player,
+    Robot,
+    Survivor,
+    Other
 }
 
 /// <summary>Speeds for walking characters.</summary>
@@ -39,4 +49,18 @@ public static class Walking
         Character.Other => 1,
         _ => throw new ArgumentOutOfRangeException(nameof(walker), walker, null),
     };
+}
+
+/// <summary>Travel durations scaled by a movement speed.</summary>
+public static class Travel
+{
+    /// <summary>The game seconds divided by the speed, at least one; unchanged at game pace
+    /// or when there is no time to scale.</summary>
+    public static int Seconds(int gameSeconds, KindSpeed speed)
+    {
+        if (gameSeconds <= 0 || speed.IsGamePace) return gameSeconds;
+        // MathF.Round rounds halves to even, so 10 seconds at speed 4 gives 2.5, which rounds to
+        // 2.
+        return Math.Max(1, (int)MathF.Round(gameSeconds / speed.Speed));
+    }
 }

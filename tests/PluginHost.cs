@@ -1,0 +1,134 @@
+/*
+ * Starts the plug-in the way BepInEx does, in a BepInEx folder of its own with a config file the
+ * test writes first, over a small stand-in game: a few actions in the game's table, you, a robot, a
+ * survivor and an enemy. It keeps what the plug-in printed to the BepInEx console, and runs Unity's
+ * frames with real time passing.
+ */
+using ActionSpeed;
+using BepInEx;
+using GameCore.HotUpdate;
+using GameCore.HotUpdate.Battle.Logic;
+using UnityEngine;
+using Il2CppCollections = Il2CppSystem.Collections.Generic;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ActionSpeed.Tests;
+
+internal sealed class PluginHost
+{
+    public const int ToiletId = 112, SleepId = 5, SearchId = 53, ChatId = 9002, PainkillersId = 100020301;
+
+    /// <summary>
+    /// id, language key, the game's seconds, effect id; Painkillers is an item action of a
+    /// medicine, Chat is timed elsewhere.
+    /// </summary>
+    public static readonly (int Id, string Name, float During, int EffectId)[] Actions =
+    [
+        (ToiletId, "act_use_toilet", 300, 0),
+        (SleepId, "act_sleep", 600, 0),
+        (PainkillersId, "act_painkillers", 60, 0),
+        (SearchId, "act_search", 20, 7),
+        (ChatId, "act_chat", 0, 0),
+    ];
+
+    private readonly StringWriter _console = new();
+
+    private PluginHost(string root) => Root = root;
+
+    public string Root { get; }
+
+    public string ConfigPath => Path.Combine(Root, "config", "com.dev.lorrinex.actionspeed.cfg");
+
+    public string ListPath => Path.Combine(Root, "action-speed-actions.txt");
+
+    public string Console => _console.ToString();
+
+    public string Log => File.ReadAllText(Path.Combine(Root, "action-speed.log"));
+
+    public static ConfigManager Game => BaseSingleton<ConfigManager>.Instance;
+
+    public static AgentManager Agents { get; } = new() { LeadingRoleId = 1 };
+
+    /// <summary>
+    /// Writes the config text, fills the game and loads the plug-in.
+    /// </summary>
+    public static PluginHost Start(string config, Action<string>? beforeLoad = null)
+    {
+        PluginHost host = new(Directory.CreateTempSubdirectory("action-speed-").FullName);
+        Directory.CreateDirectory(Path.Combine(host.Root, "config"));
+        File.WriteAllText(host.ConfigPath, config);
+        beforeLoad?.Invoke(host.Root);
+        Paths.BepInExRootPath = host.Root;
+        FillGame();
+        host.Capture(() => new Plugin().Load());
+        return host;
+    }
+
+    public static Il2CppCollections.Dictionary<int, Config_Action> NewActionTable()
+    {
+        Il2CppCollections.Dictionary<int, Config_Action> table = new();
+        foreach (var (id, name, during, effectId) in Actions)
+            table[id] = new Config_Action { ID = id, Name = name, _During_k__BackingField = during, EffectConfigID = effectId };
+        return table;
+    }
+
+    public static float DuringOf(int id) => Game._Config_Action_Dict![id].During;
+
+    /// <summary>
+    /// Runs frames until isDone holds or the time is up, and tells whether isDone held.
+    /// </summary>
+    public bool RunFrames(double seconds, Func<bool> isDone)
+    {
+        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+        bool done = false;
+        Capture(() =>
+        {
+            while (!(done = isDone()) && DateTime.UtcNow < end)
+            {
+                FrameLoop.RunFrame();
+                Thread.Sleep(5);
+            }
+        });
+        return done;
+    }
+
+    /// <summary>
+    /// Runs frames until the listing of the whole table is written.
+    /// </summary>
+    public bool RunUntilListed() => RunFrames(10, () =>
+    {
+        try
+        {
+            return File.Exists(ListPath) && File.ReadAllLines(ListPath).Length == Actions.Length + 1;
+        }
+        catch (IOException)
+        {
+            return false;
+        }
+    });
+
+    public void Capture(Action run)
+    {
+        TextWriter before = System.Console.Out;
+        System.Console.SetOut(_console);
+        try
+        {
+            run();
+        }
+        finally
+        {
+            System.Console.SetOut(before);
+        }
+    }
+
+    private static void FillGame()
+    {
+        Game._Config_Action_Dict = NewActionTable();
+        Game._Config_Effect_Dict = new() { [7] = new Config_Effect { ConfigName = "Action/Open_Bag" } };
+        Game._Config_Item_Dict = new() { [20301] = new Config_Item { Category = 2 } };
+        Game._customCache_k__BackingField = new() { _LanguageMap_k__BackingField = new() };
+        Game._customCache_k__BackingField._LanguageMap_k__BackingField["act_use_toilet"] = "Use Toilet";
+        BattleLogicWorld.Instance._AgentManager = Agents;
+    }
+}
