@@ -171,7 +171,7 @@ Played Play(bool isGamePace)
 
     float[] walk = [player.GetMoveSpeed(), robot.GetMoveSpeed(), survivor.GetMoveSpeed(), enemy.GetMoveSpeed()];
     return new Played(playerSleep, player.HeadBarSeconds, survivorSleep, enemySleep, secondSearch,
-        (made, Reducer_Web_ToolTable.BarSeconds[bench]), MapPointRules.GetTravelTime(place), walk);
+        (made, Reducer_Web_ToolTable.CheckResults[bench].MakeTime), MapPointRules.GetTravelTime(place), walk);
 }
 
 // Steps an action's effect one game second a frame until its life is spent, as the game does.

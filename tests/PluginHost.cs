@@ -50,6 +50,16 @@ internal sealed class PluginHost
 
     public static AgentManager Agents { get; } = new() { LeadingRoleId = 1 };
 
+    public static BaseAgent Player { get; } = Agent(new BaseAgent(), 1);
+
+    public static BaseAgent Robot { get; } = Agent(new DynamicNpc { IsRobot = true }, 2);
+
+    public static BaseAgent Survivor { get; } = Agent(new DynamicNpc(), 3);
+
+    public static BaseAgent Enemy { get; } = Agent(new BaseAgent(), 4);
+
+    private static long _nextEffectId = 1000;
+
     /// <summary>
     /// Writes the config text, fills the game and loads the plug-in.
     /// </summary>
@@ -108,6 +118,29 @@ internal sealed class PluginHost
         }
     });
 
+    /// <summary>
+    /// The agent does the action, and the game steps its effect a game second a frame until its
+    /// life is spent; it gives 1 a second.
+    /// </summary>
+    public static (int Frames, float Given) RunEffect(BaseAgent agent, int actionId, BaseEntity? target = null)
+    {
+        Config_Action action = Game._Config_Action_Dict![actionId];
+        ActionComponent doing = AgentTools.GetAgentComponent<ActionComponent>(agent)!;
+        doing.ActionConfig = action;
+        doing.Target = target;
+        doing.TargetType = target is null ? InstanceIdType.None : InstanceIdType.Furniture;
+        EffectBtArgs effect = new()
+        {
+            InstanceId = _nextEffectId++, OwnerId = agent.InstanceId, ArgsType = EffectBtType.Action,
+            MaxLifeDuration = action.During, CurLifeDuration = action.During,
+        };
+        BTEffectManager manager = new();
+        int frames = 0;
+        for (; effect.CurLifeDuration > 0 && frames < 10_000; frames++)
+            manager.UpdateNode(new BtConfig { GivesPerSecond = 1 }, effect, 1f, 0.1f);
+        return (frames, effect.Given);
+    }
+
     public void Capture(Action run)
     {
         TextWriter before = System.Console.Out;
@@ -130,5 +163,15 @@ internal sealed class PluginHost
         Game._customCache_k__BackingField = new() { _LanguageMap_k__BackingField = new() };
         Game._customCache_k__BackingField._LanguageMap_k__BackingField["act_use_toilet"] = "Use Toilet";
         BattleLogicWorld.Instance._AgentManager = Agents;
+        Toolset._TimeScale = 10;
+    }
+
+    private static BaseAgent Agent(BaseAgent agent, long id)
+    {
+        agent.InstanceId = id;
+        agent.MoveSpeed = 3.5f;
+        agent.Components.Add(new ActionComponent());
+        Agents.AddAgent(agent);
+        return agent;
     }
 }

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the game's UI state: the workbench reducer that takes a check result and keeps the
- * making time each bench's progress bar shows.
+ * Stand-in for the game's UI state: the workbench reducer that keeps each bench's latest check
+ * result, whose making time the bench's progress bar shows when it is drawn.
  */
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
@@ -23,14 +23,14 @@ public sealed class Ac_ToolTable_CheckResult : BaseReduxAction
 public static class Reducer_Web_ToolTable
 {
     /// <summary>
-    /// Seconds each bench's progress bar shows, by furniture id.
+    /// Each bench's latest check result, by furniture id.
     /// </summary>
-    public static Dictionary<long, float> BarSeconds { get; } = [];
+    public static Dictionary<long, Ac_ToolTable_CheckResult> CheckResults { get; } = [];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Trigger_RA_CheckResult(BaseReduxAction action)
     {
         if (action is Ac_ToolTable_CheckResult { IsCheck: true } result)
-            BarSeconds[result.FurnitureId] = result.MakeTime;
+            CheckResults[result.FurnitureId] = result;
     }
 }
