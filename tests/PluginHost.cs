@@ -38,7 +38,9 @@ internal sealed class PluginHost
 
     public string Root { get; }
 
-    public string ConfigPath => Path.Combine(Root, "config", "com.dev.lorrinex.actionspeed.cfg");
+    public Plugin Plugin { get; } = new();
+
+    public string ConfigPath => Plugin.Config.ConfigFilePath;
 
     public string ListPath => Path.Combine(Root, "action-speed-actions.txt");
 
@@ -65,13 +67,14 @@ internal sealed class PluginHost
     /// </summary>
     public static PluginHost Start(string config, Action<string>? beforeLoad = null)
     {
-        PluginHost host = new(Directory.CreateTempSubdirectory("action-speed-").FullName);
-        Directory.CreateDirectory(Path.Combine(host.Root, "config"));
-        File.WriteAllText(host.ConfigPath, config);
-        beforeLoad?.Invoke(host.Root);
-        Paths.BepInExRootPath = host.Root;
+        string root = Directory.CreateTempSubdirectory("action-speed-").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "config"));
+        File.WriteAllText(Path.Combine(root, "config", "com.dev.lorrinex.actionspeed.cfg"), config);
+        beforeLoad?.Invoke(root);
+        Paths.BepInExRootPath = root;
         FillGame();
-        host.Capture(() => new Plugin().Load());
+        PluginHost host = new(root);
+        host.Capture(() => host.Plugin.Load());
         return host;
     }
 
