@@ -44,7 +44,6 @@ public enum EffectBtType
 {
     None,
     Action,
-    Buff,
 }
 
 public sealed class EffectBtArgs : BtArgs
@@ -89,19 +88,13 @@ public class BaseAgent : BaseEntity
 
     public List<object> Components { get; } = [];
 
-    public string HeadBarText { get; private set; } = "";
-
     public float HeadBarSeconds { get; private set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMoveSpeed() => MoveSpeed;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShowUnitHeadBar(string text, float during)
-    {
-        HeadBarText = text;
-        HeadBarSeconds = during;
-    }
+    public void ShowUnitHeadBar(string text, float during) => HeadBarSeconds = during;
 }
 
 /// <summary>
@@ -137,7 +130,6 @@ public static class AgentTools
 public enum InstanceIdType
 {
     None,
-    Agent,
     Furniture,
 }
 
