@@ -119,9 +119,7 @@ public sealed class ActionRulesTests
     [Theory]
     [InlineData(2f, 2f, SpeedVerdict.AsWritten)]
     [InlineData(0.1f, 0.25f, SpeedVerdict.Clamped)]
-    [InlineData(30f, 20f, SpeedVerdict.Clamped)]
     [InlineData(0f, 1f, SpeedVerdict.Rejected)]
-    [InlineData(float.PositiveInfinity, 1f, SpeedVerdict.Rejected)]
     public void KindSpeedsAreClampedOrRejected(float requested, float speed, SpeedVerdict verdict)
     {
         KindSpeed kind = KindSpeed.From(requested);

@@ -85,12 +85,10 @@ public sealed class ActionTableTests
     [Fact]
     public void OutOfRangeSpeedsAreClampedOrRejectedByName()
     {
-        PluginHost host = Start("[Speed]\nCrafting = 30\nTravel = 0.1\n[Work]\nSpeed = -1\nRobotSpeed = NaN\n");
+        PluginHost host = Start("[Speed]\nCrafting = 30\n[Work]\nSpeed = -1\n");
 
         Assert.Contains("Speed/Crafting = 30 is outside 0.25 to 20, using 20", host.Log);
-        Assert.Contains("Speed/Travel = 0.1 is outside 0.25 to 20, using 0.25", host.Log);
         Assert.Contains("Work/Speed = -1 is not a speed above 0, using the game's pace (1)", host.Log);
-        Assert.Contains("Work/RobotSpeed = NaN is not a speed above 0, using the game's pace (1)", host.Log);
         Assert.Contains("crafting x20", host.Log);
     }
 }

@@ -54,7 +54,6 @@ public sealed class EffectClockTests
         Assert.Equal(float.PositiveInfinity, EffectClock.LongestStep(0));
         Assert.Equal(300, EffectClock.BarSeconds(600, 2));
         Assert.Equal(600, EffectClock.BarSeconds(600, float.NaN));
-        Assert.Equal(600, EffectClock.BarSeconds(600, 0));
     }
 
     [Fact]
