@@ -80,7 +80,7 @@ public sealed class ConfigFile
     {
         ConfigFilePath = configPath;
         if (File.Exists(configPath))
-            Reload();
+            Load();
         else if (saveOnInit)
             Save();
     }
@@ -109,7 +109,10 @@ public sealed class ConfigFile
         return created;
     }
 
-    public void Reload()
+    /// <summary>
+    /// Keeps every key the file holds as an orphaned entry, until a Bind claims it.
+    /// </summary>
+    private void Load()
     {
         string section = "";
         foreach (string raw in File.ReadAllLines(ConfigFilePath))
@@ -125,12 +128,7 @@ public sealed class ConfigFile
             if (line.StartsWith('#') || equals <= 0)
                 continue;
 
-            ConfigDefinition definition = new(section, line[..equals].Trim());
-            string value = line[(equals + 1)..].Trim();
-            if (_entries.Find(entry => entry.Definition == definition) is { } bound)
-                bound.SetSerializedValue(value);
-            else
-                OrphanedEntries[definition] = value;
+            OrphanedEntries[new ConfigDefinition(section, line[..equals].Trim())] = line[(equals + 1)..].Trim();
         }
     }
 

@@ -165,7 +165,7 @@ public sealed class ToolTableManager
 {
     public const int Making = 1;
 
-    public Il2CppCollections.Dictionary<long, ToolTableData>? ToolTableMap { get; set; } = new();
+    public Il2CppCollections.Dictionary<long, ToolTableData>? ToolTableMap { get; set; }
 
     /// <summary>
     /// Starts a craft on the bench, unless it is already making one.
