@@ -41,8 +41,7 @@ public sealed class Plugin : BasePlugin
     {
         // This only logs; the settings are still bound and watched the same way either way.
         if (!OptionalLive.IsToolkitInstalled)
-            Log.LogInfo("Exiled's Toolkit is not installed, so settings are read once at start." +
-                " Install Toolkit 0.4.0 or newer to change settings in game without a restart.");
+            Log.LogInfo(OptionalLive.MissingNote);
 
         SpeedLog log = new(Log, Path.Combine(Paths.BepInExRootPath, "action-speed.log"));
         // Trimmed before the first write, so the start banner and later messages land in the

@@ -368,7 +368,7 @@ internal sealed class ActionWriter
         int effectId = action.EffectConfigID;
 
         // An item's action reuses the item id shifted by 1e8.
-        Config_Item? item = id <= 100_000_000 || items is null || !items.TryGetValue(id - 100_000_000, out Config_Item? found)
+        Config_Item? item = id <= ActionGroups.ItemActionBase || items is null || !items.TryGetValue(id - ActionGroups.ItemActionBase, out Config_Item? found)
             ? null
             : found;
 

@@ -237,9 +237,8 @@ internal static class EffectClockPatch
                     return;
                 }
 
-                // A pace of 10000 is what this code logs as a container searched before ending at
-                // once.
-                if (pace == 10000 && !_hasLoggedFirstReopen)
+                // An Instant pace is a container searched before ending at once.
+                if (pace == EffectClock.Instant && !_hasLoggedFirstReopen)
                 {
                     _hasLoggedFirstReopen = true;
                     _logFileOnly("first search of a container searched before, it ends at once");

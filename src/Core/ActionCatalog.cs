@@ -66,10 +66,6 @@ public static class ActionGroups
 
     // Item categories
     private const int Food = 1;
-    /// <summary>
-    /// Drug, Appliance, Fertilizer, Trap, Flower and Throwable have the same values as the literal
-    /// keys in ByItemCategory, so renumbering a constant here does not change that table.
-    /// </summary>
     private const int Drug = 2;
     private const int Appliance = 4;
     private const int Fertilizer = 11;
@@ -156,12 +152,12 @@ public static class ActionGroups
     /// decides.</summary>
     private static readonly Dictionary<int, Group> ByItemCategory = new()
     {
-        [2] = Group.Medicine,
-        [4] = Group.Games,
-        [11] = Group.Tending,
-        [12] = Group.Traps,
-        [15] = Group.Relaxing,
-        [16] = Group.Throwing
+        [Drug] = Group.Medicine,
+        [Appliance] = Group.Games,
+        [Fertilizer] = Group.Tending,
+        [Trap] = Group.Traps,
+        [Flower] = Group.Relaxing,
+        [Throwable] = Group.Throwing
     };
 
     /// <summary>ActionType -> its group, for rows no finer key reaches.</summary>
@@ -246,9 +242,9 @@ public static class ActionGroups
         {
             return Group.Drinks;
         }
-        // The literal 1 is the Food category. Every food item returns here, so food never reaches
-        // ByItemCategory. For example, subtype 6 gives Snacks and subtype 3 gives Meals.
-        if (row.ItemCategory is 1)
+        // Every food item returns here, so food never reaches ByItemCategory. For example, subtype
+        // 6 gives Snacks and subtype 3 gives Meals.
+        if (row.ItemCategory is Food)
         {
             return row.ItemSubCategory is Fruit or Snack ? Group.Snacks : Group.Meals;
         }

@@ -94,7 +94,7 @@ public static class LegacySettings
         var actions = SectionValues(settingsText, "Actions");
         // Returns null both when no old key is present and when an Everything key shows the
         // section was already converted, so the conversion does not run twice.
-        if (!RetiredActionKeys.Any(actions.ContainsKey) || actions.ContainsKey("Everything")) return null;
+        if (!RetiredActionKeys.Any(actions.ContainsKey) || actions.ContainsKey(EverythingKey)) return null;
         return actions;
     }
 
