@@ -285,8 +285,8 @@ internal sealed class ActionSettings
     {
         var (english, chinese) = GroupCovers[group];
         var section = Core.ActionGroups.SectionOf(group);
-        var fallback = section == "Actions" ? "Everything" : "All in this section";
-        var fallbackChinese = section == "Actions" ? "Everything" : "本分类的 All";
+        var fallback = section == ActionGroups.ActionsSection ? "Everything" : "All in this section";
+        var fallbackChinese = section == ActionGroups.ActionsSection ? "Everything" : "本分类的 All";
         return config.Bind(section, group.ToString(), 0f,
             $"{english} {Range} 0 or less follows {fallback}.\n" +
             $"{chinese}{RangeChinese}0 或更小表示跟随{fallbackChinese}。");

@@ -110,7 +110,7 @@ internal sealed class ActionWriter
     /// Whether the table is being read over several frames.
     public bool IsBuilding => _build is not null;
 
-    /// What the user's settings and the scene's stance mean to the actions.
+    /// What the user's settings and the free second search mean to the actions.
     public void Use(SpeedSettings settings, bool isReopenFree)
     {
         _settings = settings;
@@ -326,7 +326,7 @@ internal sealed class ActionWriter
         // stores During.
         int changed = decided.Count(pair => pair.Decision.Lasts != pair.Row.GameDuring);
         // True only when nothing was planned before, which chooses between the two log messages.
-        bool needsWriting = _planned.Count == 0;
+        bool isFirstPlan = _planned.Count == 0;
         _planned = decided.ToDictionary(pair => pair.Row.Id, pair => pair.Decision.During);
 
         // Only the actions whose clock is not the game's own.
@@ -341,7 +341,7 @@ internal sealed class ActionWriter
                 .ToHashSet()
             : new HashSet<int>());
 
-        _log(needsWriting
+        _log(isFirstPlan
             ? $"{changed} of {read.Count} actions changed, every action is listed in {Path.GetFileName(_listPath)}"
             : $"the game's action table gained actions, {changed} of {read.Count} now changed");
     }

@@ -124,8 +124,8 @@ internal static class EffectClockPatch
     /// </summary>
     private static int OffsetOf(IntPtr declaringClass, string name)
     {
-        var field = declaringClass == IntPtr.Zero ? IntPtr.Zero : global::Il2CppInterop.Runtime.IL2CPP.GetIl2CppField(declaringClass, name);
-        var offset = (int)(field == IntPtr.Zero ? 0 : global::Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(field));
+        var field = declaringClass == IntPtr.Zero ? IntPtr.Zero : IL2CPP.GetIl2CppField(declaringClass, name);
+        var offset = (int)(field == IntPtr.Zero ? 0 : IL2CPP.il2cpp_field_get_offset(field));
         if (offset <= 0)
         {
             throw new MissingFieldException("effect", name);

@@ -133,7 +133,7 @@ public static class LegacySettings
         // that gives no value, Reading falls back to its type, Entertainment, like the other
         // groups.
         if (group == Group.Reading && ActionSpeeds.Follow(Parse(oldActions, Reading, 0))
-            is { } progress) return progress;
+            is { } readingSpeed) return readingSpeed;
         // A missing or unparsable type value counts as 1.
         return ActionSpeeds.Clamp(Parse(oldActions, TypeOf(group), 1f));
     }
